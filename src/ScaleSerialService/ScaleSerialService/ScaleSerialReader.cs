@@ -138,6 +138,7 @@ namespace ScaleSerialService
                         {
                             if (SerialPort.IsOpen)
                             {
+                                SerialPort.BaseStream.EndRead(ar);
                                 int actualLength = 0;
 
                                 string writeData = string.Empty;
@@ -213,7 +214,7 @@ namespace ScaleSerialService
 
                             }
                         }
-                        catch (System.IO.IOException xe1)
+                        catch (Exception xe1) when (xe1 is System.IO.IOException || xe1 is System.TimeoutException)
                         {
                             ScaleLog(scalelist.Where(w => w.ServiceName == "[global]").FirstOrDefault(), "Error InnerException : " + (xe1.InnerException != null ? xe1.InnerException.Message : xe1.Message) + " " + DateTime.Now);
                         }
@@ -229,7 +230,7 @@ namespace ScaleSerialService
         {
             try
             {
-                string FilePath = String.Format(@"{0}\{1}", entity.FilePath, filename);
+                string FilePath = Path.Combine(entity.FilePath, filename);
                 if (!Directory.Exists(entity.FilePath))
                 {
                     Directory.CreateDirectory(entity.FilePath);
@@ -241,7 +242,7 @@ namespace ScaleSerialService
                 }
                 StringBuilder ss = new StringBuilder();
                 StreamReader sr = new StreamReader(FilePath);
-                string[] sLine = sr.ReadToEnd().Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] sLine = sr.ReadToEnd().Split(new String[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                 if (sLine.Count() > entity.Line)
                 {
                     sr.Dispose();
@@ -289,7 +290,7 @@ namespace ScaleSerialService
         {
             try
             {
-                string FilePath = String.Format(@"{0}\{1}", entity.FilePath, ServiceName.Replace("braneTra", string.Empty) + "Log.txt");
+                string FilePath = Path.Combine(entity.FilePath, ServiceName.Replace("braneTra", string.Empty) + "Log.txt");
                 if (!Directory.Exists(entity.FilePath))
                 {
                     Directory.CreateDirectory(entity.FilePath);
@@ -328,7 +329,7 @@ namespace ScaleSerialService
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encryptParam);
 
-                    dynamic expando = new ExpandoObject();
+                    var expando = new ExpandoObject();
                     var d = expando as IDictionary<string, Object>;
                     d["intScaleDeviceId"] = entity.ScaleDevice;
                     d["strDeviceData"] = strDeviceData;
@@ -377,7 +378,7 @@ namespace ScaleSerialService
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encryptParam);
-                    dynamic expando = new ExpandoObject();
+                    var expando = new ExpandoObject();
                     var d = expando as IDictionary<string, Object>;
                     d["intScaleDeviceId"] = entity.ScaleDevice;
                     HttpResponseMessage response = await client.PostAsJsonAsync(string.Format("{0}/grain/api/scaledeviceinterfaceFile/getdelimiterformat", requestPath), expando).ConfigureAwait(false);

@@ -19,7 +19,7 @@ namespace ScaleSerialService
 
         public ProjectInstaller()
         {
-            string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\scale.txt";
+            string directory = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "scale.txt");
             if (File.Exists(directory))
             {
                 var collection = new ScaleSerialController();

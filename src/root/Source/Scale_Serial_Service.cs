@@ -12,7 +12,7 @@ namespace ScaleSerialService
         static void Main(string[] args)
         {
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-            var txtpath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\scale.txt";
+            var txtpath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "scale.txt");
             if (!File.Exists(txtpath))
                 return;
 
@@ -20,7 +20,7 @@ namespace ScaleSerialService
             var scalelist = ScaleSerialService.Functions.ScaleSerialController.GetScaleEntity(txtpath);
             if (Environment.UserInteractive)
             {
-                foreach (var scaleentity in scalelist.Where(w => w.ServiceName != "[global]").Select(s => s.ServiceName))
+                foreach (var scaleentity in scalelist.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
                     var name = scaleentity.Replace("[", "").Replace("]", "").Trim();
                     var service = new ScaleSerialReader(args)
@@ -44,7 +44,7 @@ namespace ScaleSerialService
             }
             else
             {
-                foreach (var scaleentity in scalelist.Where(w => w.ServiceName != "[global]").Select(s => s.ServiceName))
+                foreach (var scaleentity in scalelist.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
                     var name = scaleentity.Replace("[", "").Replace("]", "").Trim();
                     var service = new ScaleSerialReader(args)
