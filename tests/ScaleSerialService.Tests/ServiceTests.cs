@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -28,10 +29,10 @@ namespace ScaleSerialService.Tests
         List<string> Run(string settings, params string[] readings)
         {
             var run = ServiceFolder.Start(ServiceFolder.Make(settings), "bash", Path.Combine(ServiceFolder.RepositoryRoot(), "stubs", "run.sh") + " .");
-            var records = new List<string>();
-            run.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (records) records.Add(e.Data); };
+            var records = new ConcurrentQueue<string>();
+            run.OutputDataReceived += (sender, e) => { if (e.Data != null) records.Enqueue(e.Data); };
             run.BeginOutputReadLine();
-            for (int i = 0; i < 300 && !records.ToArray().Any(r => r.StartsWith("getdelimiterformat")) && !Log().Contains("Error :"); i++)
+            for (int i = 0; i < 300 && !records.Any(r => r.StartsWith("getdelimiterformat")) && !Log().Contains("Error :"); i++)
                 Thread.Sleep(100);
             foreach (string reading in readings)
             {
@@ -43,7 +44,7 @@ namespace ScaleSerialService.Tests
             run.StandardInput.Close();
             Assert.True(run.WaitForExit(30000), "the service did not end on SIGTERM");
             run.WaitForExit();
-            return records;
+            return records.ToList();
         }
 
         string Log()
@@ -64,7 +65,10 @@ namespace ScaleSerialService.Tests
             Assert.Matches(@"^sendscaleweight\|1\|  120\.50 ST DT=\d{14}\|ACME$", sent[0]);
             Assert.Matches(@"^sendscaleweight\|1\|  120\.50 MO DT=\d{14}\|ACME$", sent[1]);
             var kept = File.ReadAllLines(Path.Combine(scaledir, "scale"));
-            Assert.Equal(new[] { "  120.50 ST", "  120.50 MO" }, kept.Select(l => l.Substring(0, 11)));
+            // trimmed by the line setting (1): the repeat, then the last reading
+            Assert.Equal(2, kept.Length);
+            Assert.Matches(@"^  120\.50 ST DT=\d{14}$", kept[0]);
+            Assert.Equal(sent[1].Split('|')[2], kept[1]);
             Assert.Contains("Service Started", Log());
             Assert.Contains("Serial Port open", Log());
         }
