@@ -29,5 +29,19 @@ namespace ScaleSerialService.Tests
             var dbcon = scales[3];
             Assert.Equal(new[] { "db1", "i21", "sa", "secret" }, new[] { dbcon.Server, dbcon.DatabaseName, dbcon.UserName, dbcon.PassWord });
         }
+
+        [Fact]
+        public void GetScaleEntityReadsLfEndingsUppercaseHeadersAndSectionsWithNoBlankLineBetween()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "[GLOBAL]\nscaledir=/tmp/scales\nline=3\n[Truck]\ndeviceid=7\ncom=/dev/ttyS3\n[dbcon]\nserver=db1\n");
+
+            var scales = ScaleSerialController.GetScaleEntity(path);
+
+            Assert.Equal(new[] { "[global]", "[truck]", "[dbcon]" }, scales.Select(s => s.ServiceName));
+            Assert.Equal(new object[] { "/tmp/scales", 3, null }, new object[] { scales[0].FilePath, scales[0].Line, scales[0].PortName });
+            Assert.Equal(new object[] { "truck", 7, "/dev/ttyS3", null }, new object[] { scales[1].FileName, scales[1].ScaleDevice, scales[1].PortName, scales[1].FilePath });
+            Assert.Equal("db1", scales[2].Server);
+        }
     }
 }

@@ -138,11 +138,11 @@ namespace ScaleSerialService
                         {
                             if (SerialPort.IsOpen)
                             {
-                                SerialPort.BaseStream.EndRead(ar);
+                                int read = SerialPort.BaseStream.EndRead(ar);
                                 int actualLength = 0;
 
-                                string writeData = string.Empty;
-                                while (actualLength != 13 && SerialPort.IsOpen)
+                                string writeData = SerialPort.Encoding.GetString(buffer, 0, read);
+                                while (actualLength != 13 && !writeData.Contains("\r") && SerialPort.IsOpen)
                                 {
                                     try
                                     {
@@ -214,7 +214,7 @@ namespace ScaleSerialService
 
                             }
                         }
-                        catch (Exception xe1) when (xe1 is System.IO.IOException || xe1 is System.TimeoutException)
+                        catch (Exception xe1)
                         {
                             ScaleLog(scalelist.Where(w => w.ServiceName == "[global]").FirstOrDefault(), "Error InnerException : " + (xe1.InnerException != null ? xe1.InnerException.Message : xe1.Message) + " " + DateTime.Now);
                         }
@@ -276,9 +276,9 @@ namespace ScaleSerialService
         private StringBuilder deleteScaleText(int counter, string[] fileContent)
         {
             StringBuilder s = new StringBuilder();
-            for (int i = 0; i <= counter; i++)
+            for (int i = 0; i < fileContent.Length; i++)
             {
-                if (i >= counter)
+                if (i >= fileContent.Length - counter)
                 {
                     String sStr = fileContent[i] + Environment.NewLine;
                     s.Append(sStr);

@@ -37,7 +37,7 @@ namespace ScaleSerialService
         private void AfterInstallEventHandler(object sender, InstallEventArgs e)
         {
             using (ServiceController serviceController = new
-            ServiceController(ScaleSerialServiceInstaller.ServiceName))
+            ServiceController(((ServiceInstaller)sender).ServiceName))
             {
                 serviceController.Start();
             }
@@ -120,7 +120,7 @@ namespace ScaleSerialService
             this.serviceProcessInstaller1,
             this.ScaleSerialServiceInstaller});
 
-            this.AfterInstall += new InstallEventHandler(AfterInstallEventHandler);
+            this.ScaleSerialServiceInstaller.AfterInstall += new InstallEventHandler(AfterInstallEventHandler);
             this.BeforeInstall += new InstallEventHandler(BeforeInstallEventHandler);
             this.BeforeUninstall += new InstallEventHandler(BeforeUninstallEventHandler);
 

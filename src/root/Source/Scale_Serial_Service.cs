@@ -44,6 +44,7 @@ namespace ScaleSerialService
             }
             else
             {
+                var ServicesToRun = new System.Collections.Generic.List<ServiceBase>();
                 foreach (var scaleentity in scalelist.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
                     var name = scaleentity.Replace("[", "").Replace("]", "").Trim();
@@ -62,9 +63,9 @@ namespace ScaleSerialService
                         scaleentity = scalelist.Where(w => w.ServiceName == scaleentity).FirstOrDefault(),
                         scalelist = scalelist
                     };
-                    var ServicesToRun = new ServiceBase[] { service };
-                    ServiceBase.Run(ServicesToRun);
+                    ServicesToRun.Add(service);
                 }
+                ServiceBase.Run(ServicesToRun.ToArray());
             }
         }
 

@@ -22,7 +22,7 @@ namespace ScaleSerialService.Functions
             #endregion
             strList = File.ReadAllText(directory);
             wlength = File.ReadAllLines(directory).Count();
-            lines = strList.Split(new[] { "\r\n" }, StringSplitOptions.None);
+            lines = strList.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
 
             foreach (string line in lines.Where(w => w.Contains("[") && w.Contains("]")))
             {
@@ -40,8 +40,12 @@ namespace ScaleSerialService.Functions
                 {
                     strsplit = lines[i1].Split(new[] { "=" }, StringSplitOptions.None);
 
-                    if (strsplit[0].Contains("[") && strsplit[0].Contains("]") && Scale.ServiceName != strsplit[0])
+                    if (strsplit[0].Contains("[") && strsplit[0].Contains("]") && Scale.ServiceName != strsplit[0].ToLower())
                     {
+                        if (!Scales.Select(s => s.ServiceName).Contains(Scale.ServiceName))
+                        {
+                            Scales.Add(Scale);
+                        }
                         cnt++;
                         break;
                     }
