@@ -16,7 +16,6 @@ namespace ScaleSerialService
             if (!File.Exists(txtpath))
                 return;
 
-            var controller = new ScaleSerialService.Functions.ScaleSerialController();
             var scalelist = ScaleSerialService.Functions.ScaleSerialController.GetScaleEntity(txtpath);
             if (Environment.UserInteractive)
             {

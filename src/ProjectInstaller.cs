@@ -22,7 +22,6 @@ namespace ScaleSerialService
             string directory = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "scale.txt");
             if (File.Exists(directory))
             {
-                var collection = new ScaleSerialController();
                 List<ScaleEntity> scales = ScaleSerialController.GetScaleEntity(directory);
 
                 foreach (string servicename in scales.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))

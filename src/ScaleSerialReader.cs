@@ -111,7 +111,6 @@ namespace ScaleSerialService
         private void SerialPortOnErrorReceived(Object sender,
            SerialErrorReceivedEventArgs e)
         {
-            SerialPort serialPort = (SerialPort)sender;
         }
         private void RunData()
         {
@@ -123,7 +122,6 @@ namespace ScaleSerialService
             });
             task.ConfigureAwait(false);
             bool hasChanges = false;
-            var length = scaleentity.LineLimit == true ? 3 : 1;
             var buffer = new byte[2000];
             Action kickoffRead = null;
             string prevdata = "";
@@ -280,8 +278,7 @@ namespace ScaleSerialService
             {
                 if (i >= fileContent.Length - counter)
                 {
-                    String sStr = fileContent[i] + Environment.NewLine;
-                    s.Append(sStr);
+                    s.Append(fileContent[i] + Environment.NewLine);
                 }
             }
             return s;
@@ -383,21 +380,17 @@ namespace ScaleSerialService
                     d["intScaleDeviceId"] = entity.ScaleDevice;
                     HttpResponseMessage response = await client.PostAsJsonAsync(string.Format("{0}/grain/api/scaledeviceinterfaceFile/getdelimiterformat", requestPath), expando).ConfigureAwait(false);
                     var str = await response.Content.ReadAsStringAsync();
-                    string JString = str;
-                    List<string> sb = new List<string>();
-                    List<string> keyColl = new List<string>();
+                    List<string> values = new List<string>();
                     string sPattern = "\\\"(?<key>[^\\\"]+)\\\"\\:\\\"?(?<value>[^\\\",}]+)\\\"?\\,?";
 
-                    foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(JString, sPattern))
+                    foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(str, sPattern))
                     {
                         if (match.Success)
                         {
-                            sb.Add(match.Groups["value"].Value);
-                            keyColl.Add(match.Groups["key"].Value);
+                            values.Add(match.Groups["value"].Value);
                         }
                     }
-                    ///////list to array
-                    string[] vals = sb.ToArray();
+                    string[] vals = values.ToArray();
                     globalentity.weightStartingColumn = Convert.ToInt32(vals[1]);
                     globalentity.weightFieldLength = Convert.ToInt32(vals[2]);
                     globalentity.hasMotion = Convert.ToBoolean(vals[3]);
@@ -422,7 +415,6 @@ namespace ScaleSerialService
             this.OnStart(args);
             for (int i = 0; i <= 500000;)
             {
-                bool chk = false;
                 Thread.Sleep(1000);
                 Task task = Task.Run(async () =>
                 {
