@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration.Install;
-using System.Data.SqlClient;
 using System.Dynamic;
 using System.IO;
 using System.IO.Ports;
@@ -23,11 +22,7 @@ namespace ScaleSerialService
         public ScaleEntity scaleentity;
         public List<ScaleEntity> scalelist;
         protected SerialPort SerialPort;
-        SqlConnection sqlcon;
-        SqlCommand sqlcom;
-        int returnval = 0;
         String filename = "";
-        int recCount = 0;
         private IContainer components = null;
         public ScaleSerialReader(string[] args)
         {
@@ -207,7 +202,6 @@ namespace ScaleSerialService
                                                 sendTask.ConfigureAwait(false);
                                             }
                                         }
-                                        recCount = 0;
                                 }
 
                             }
