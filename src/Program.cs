@@ -19,9 +19,9 @@ namespace ScaleSerialService
             var scalelist = ScaleSerialService.Functions.ScaleSerialController.GetScaleEntity(txtpath);
             if (Environment.UserInteractive)
             {
-                foreach (var scaleentity in scalelist.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))
+                foreach (var servicename in scalelist.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
-                    var name = scaleentity.Replace("[", "").Replace("]", "").Trim();
+                    var name = servicename.Replace("[", "").Replace("]", "").Trim();
                     var service = new ScaleSerialReader(args)
                     {
                         ServiceName = "braneTra " + name,
@@ -34,7 +34,7 @@ namespace ScaleSerialService
                         CanPauseAndContinue = true,
                         CanShutdown = true,
                         CanStop = true,
-                        scaleentity = scalelist.Where(w => w.ServiceName == scaleentity).FirstOrDefault(),
+                        scaleentity = scalelist.Where(w => w.ServiceName == servicename).FirstOrDefault(),
                         scalelist = scalelist
                     };
                     var clParameters = new string[] { service.scaleentity.BaudRate.ToString(), service.scaleentity.DatabaseName, service.scaleentity.DataBit.ToString(), service.scaleentity.FileName, service.scaleentity.FilePath, service.scaleentity.HandShake, service.scaleentity.InterfaceType, service.scaleentity.Parity, service.scaleentity.PassWord, service.scaleentity.PortName, service.scaleentity.ScaleDevice.ToString(), service.scaleentity.Server, service.scaleentity.ServiceName, service.scaleentity.StopBit, service.scaleentity.UserName, service.scaleentity.intDeviceType.ToString()};
@@ -44,9 +44,9 @@ namespace ScaleSerialService
             else
             {
                 var ServicesToRun = new System.Collections.Generic.List<ServiceBase>();
-                foreach (var scaleentity in scalelist.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))
+                foreach (var servicename in scalelist.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
-                    var name = scaleentity.Replace("[", "").Replace("]", "").Trim();
+                    var name = servicename.Replace("[", "").Replace("]", "").Trim();
                     var service = new ScaleSerialReader(args)
                     {
                         ServiceName = "braneTra " + name,
@@ -59,7 +59,7 @@ namespace ScaleSerialService
                         CanPauseAndContinue = true,
                         CanShutdown = true,
                         CanStop = true,
-                        scaleentity = scalelist.Where(w => w.ServiceName == scaleentity).FirstOrDefault(),
+                        scaleentity = scalelist.Where(w => w.ServiceName == servicename).FirstOrDefault(),
                         scalelist = scalelist
                     };
                     ServicesToRun.Add(service);

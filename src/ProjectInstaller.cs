@@ -19,16 +19,16 @@ namespace ScaleSerialService
 
         public ProjectInstaller()
         {
-            string directory = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "scale.txt");
-            if (File.Exists(directory))
+            string txtpath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "scale.txt");
+            if (File.Exists(txtpath))
             {
-                List<ScaleEntity> scales = ScaleSerialController.GetScaleEntity(directory);
+                List<ScaleEntity> scales = ScaleSerialController.GetScaleEntity(txtpath);
 
                 foreach (string servicename in scales.Where(w => w.ServiceName != "[dbcon]" && w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
-                    string temp = servicename.Replace("[", "").Replace("]", "").Trim();
-                    projectservicename = temp;
-                    this.InitializeComponent(temp);
+                    string name = servicename.Replace("[", "").Replace("]", "").Trim();
+                    projectservicename = name;
+                    this.InitializeComponent(name);
                 }
             }
         }

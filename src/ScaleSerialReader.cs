@@ -113,7 +113,7 @@ namespace ScaleSerialService
 
             Task task = Task.Run(async () =>
             {
-                await GetDelimeterFormat(scaleentity, globalentity);
+                await GetDelimiterFormat(scaleentity, globalentity);
             });
             task.ConfigureAwait(false);
             bool hasChanges = false;
@@ -132,15 +132,15 @@ namespace ScaleSerialService
                             if (SerialPort.IsOpen)
                             {
                                 int read = SerialPort.BaseStream.EndRead(ar);
-                                int actualLength = 0;
+                                int lastChar = 0;
 
                                 string writeData = SerialPort.Encoding.GetString(buffer, 0, read);
-                                while (actualLength != 13 && !writeData.Contains("\r") && SerialPort.IsOpen)
+                                while (lastChar != 13 && !writeData.Contains("\r") && SerialPort.IsOpen)
                                 {
                                     try
                                     {
-                                        actualLength = SerialPort.ReadChar();
-                                        writeData += Convert.ToChar(actualLength);
+                                        lastChar = SerialPort.ReadChar();
+                                        writeData += Convert.ToChar(lastChar);
 
                                     }
                                     catch (Exception exce)
@@ -308,7 +308,7 @@ namespace ScaleSerialService
             string url = globalentity.i21Host;
             string plainText = "weighingScale:scale:" + globalentity.CompanyName + ":1:" + 0;
             var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
-            string encryptParam = System.Convert.ToBase64String(plainTextBytes);
+            string encodedCredentials = System.Convert.ToBase64String(plainTextBytes);
             using (var client = new HttpClient())
             {
                 try
@@ -318,7 +318,7 @@ namespace ScaleSerialService
                     // HTTP POST
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encryptParam);
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
 
                     var expando = new ExpandoObject();
                     var d = expando as IDictionary<string, Object>;
@@ -352,13 +352,13 @@ namespace ScaleSerialService
             }
         }
 
-        async Task GetDelimeterFormat(ScaleEntity entity, ScaleEntity globalentity)
+        async Task GetDelimiterFormat(ScaleEntity entity, ScaleEntity globalentity)
         {
             string sAPIProtocol = "http";
             string url = globalentity.i21Host;
             string plainText = "weighingScale:scale:" + globalentity.CompanyName + ":1:" + 0;
             var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
-            string encryptParam = System.Convert.ToBase64String(plainTextBytes);
+            string encodedCredentials = System.Convert.ToBase64String(plainTextBytes);
             using (var client = new HttpClient())
             {
                 try
@@ -368,7 +368,7 @@ namespace ScaleSerialService
                     // HTTP POST
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encryptParam);
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
                     var expando = new ExpandoObject();
                     var d = expando as IDictionary<string, Object>;
                     d["intScaleDeviceId"] = entity.ScaleDevice;

@@ -11,7 +11,7 @@ namespace ScaleSerialService.Functions
 {
     public class ScaleSerialController
     {
-        public static List<ScaleEntity> GetScaleEntity(String directory)
+        public static List<ScaleEntity> GetScaleEntity(String path)
         {
             #region Local Variables
             string strList = "";
@@ -20,8 +20,8 @@ namespace ScaleSerialService.Functions
             int wlength = 0;
             List<ScaleEntity> Scales = new List<ScaleEntity>();
             #endregion
-            strList = File.ReadAllText(directory);
-            wlength = File.ReadAllLines(directory).Count();
+            strList = File.ReadAllText(path);
+            wlength = File.ReadAllLines(path).Count();
             lines = strList.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
 
             foreach (string line in lines.Where(w => w.Contains("[") && w.Contains("]")))
