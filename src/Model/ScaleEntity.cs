@@ -27,7 +27,7 @@ namespace ScaleSerialService.Model
         /// </summary>
         public string StopBit { get; set; }
         /// <summary>
-        /// Uses one of the Handshake enumeration values. (OneOfHandshake.None).
+        /// Uses one of the Handshake enumeration values. (Handshake.None).
         /// </summary>
         public string HandShake { get; set; }
         /// <summary>
